@@ -1,0 +1,43 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
+{
+    /// <summary>
+    /// Entry points into SGIDCapi.dll and CardIdTest.dll. Each library is loaded on the first call
+    /// to one of its functions, not at startup. The private constructor keeps this a static-only
+    /// holder.
+    /// </summary>
+    public sealed class Win32
+    {
+
+        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        internal static extern int SGIDCReader_cleanup();
+
+        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        internal static extern int SGIDCReader_get_device_id([In, Out] StringBuilder deviceid);
+        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        internal static extern Enum_ReaderStatus SGIDCReader_get_device_status();
+
+        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        internal static extern int SGIDCReader_set_callback(SGIDCReader_msg_callback p0);
+
+        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        internal static extern int SGIDCReader_init([In] Enum_ReaderPortType portType);
+
+        [DllImport("CardIdTest.dll")]
+        internal static extern bool Init(string mLibPath, string mlicpath, int mMode);
+
+        [DllImport("CardIdTest.dll")]
+        internal static extern bool IsFactitiousId(String strId);
+
+        [DllImport("CardIdTest.dll")]
+        internal static extern void UnInit();
+
+        private Win32()
+        {
+        }
+    }
+
+}
