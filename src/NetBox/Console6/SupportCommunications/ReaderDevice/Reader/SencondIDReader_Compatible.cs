@@ -61,29 +61,29 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                     // Leftover vendor libraries in the working folder are deleted first so they
                     // cannot be loaded ahead of the configured vendor's copies; a failed delete is
                     // only logged and opening goes on.
-                    if (File.Exists(TDecrypt.Decode("VwBsAHQAUgBTAC4AZABsAGwA")))
+                    if (File.Exists(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("VwBsAHQAUgBTAC4AZABsAGwA")))
                     {
-                        File.Delete(TDecrypt.Decode("VwBsAHQAUgBTAC4AZABsAGwA"));
+                        File.Delete(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("VwBsAHQAUgBTAC4AZABsAGwA"));
                     }
-                    if (File.Exists(TDecrypt.Decode("UwBkAHQAYQBwAGkALgBkAGwAbAA=")))
+                    if (File.Exists(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("UwBkAHQAYQBwAGkALgBkAGwAbAA=")))
                     {
-                        File.Delete(TDecrypt.Decode("UwBkAHQAYQBwAGkALgBkAGwAbAA="));
+                        File.Delete(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("UwBkAHQAYQBwAGkALgBkAGwAbAA="));
                     }
-                    if (File.Exists(TDecrypt.Decode("QQBWAEUATwBDAGEAbQBTAEQASwAuAGQAbABsAA==")))
+                    if (File.Exists(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("QQBWAEUATwBDAGEAbQBTAEQASwAuAGQAbABsAA==")))
                     {
-                        File.Delete(TDecrypt.Decode("QQBWAEUATwBDAGEAbQBTAEQASwAuAGQAbABsAA=="));
+                        File.Delete(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("QQBWAEUATwBDAGEAbQBTAEQASwAuAGQAbABsAA=="));
                     }
                 }
                 catch (Exception ex)
                 {
-                    LogWriter.WriteDebug(ex.Message, TDecrypt.Decode("IFJklg6fxov7i2FTaFaHZfZO"));
+                    LogWriter.WriteDebug(ex.Message, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("IFJklg6fxov7i2FTaFaHZfZO"));
                 }
 
                 // The search path must be set before InitComm, because that is the first call that
                 // loads the native library; after it loads, changing the path has no effect on
                 // which vendor library is used.
                 SetDLLImportPath();
-                int nReturn = Win32.InitComm(Enum_ReaderPortType.PORT_TYPE_USB);
+                int nReturn = Win32.SGIDCReader_init(Enum_ReaderPortType.PORT_TYPE_USB);
 
                 // Zero from InitComm means success; any other value is logged with the code and no
                 // callback is registered, so no read events are raised.
@@ -93,18 +93,18 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                     // while native code still holds the callback pointer; a local variable here
                     // would let reads crash once it is collected.
                     callbackProc = new Win32.CallbackProc(SerialDataReceived);
-                    Win32.GetSerialRecv(callbackProc);
+                    Win32.SGIDCReader_set_callback(callbackProc);
                     Console.Beep();
                 }
                 else
                 {
-                    LogWriter.WriteError(new Exception(string.Format(TDecrypt.Decode("HVLLWRZTjE7jTsGL+4thU2hWDP/Uj95WPFA6AHsAMAB9AA=="), nReturn)),
-                        TDecrypt.Decode("HVLLWRZTjE7jTsGL+lEZlSgA") + ShieldReaderErrorMsg + TDecrypt.Decode("KQA="));
+                    LogWriter.WriteError(new Exception(string.Format(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("HVLLWRZTjE7jTsGL+4thU2hWDP/Uj95WPFA6AHsAMAB9AA=="), nReturn)),
+                        ReaderSupport.ReaderHelper.DecodeUnicodeBase64("HVLLWRZTjE7jTsGL+lEZlSgA") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
                 }
             }
             catch (Exception ex)
             {
-                LogWriter.WriteError(ex, TDecrypt.Decode("HVLLWRZTjE7jTsGL+lEZlSgA") + ShieldReaderErrorMsg + TDecrypt.Decode("KQA="));
+                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("HVLLWRZTjE7jTsGL+lEZlSgA") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
             }
         }
 
@@ -117,11 +117,11 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
             {
                 // Close only cancels the reader; the callback delegate stays referenced in case
                 // the native side calls it again.
-                Win32.CancelReader();
+                Win32.SGIDCReader_cleanup();
             }
             catch (Exception ex)
             {
-                LogWriter.WriteError(ex, TDecrypt.Decode("c1HtlYxO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + TDecrypt.Decode("KQA="));
+                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("c1HtlYxO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
             }
         }
 
@@ -137,7 +137,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                 // error is logged by the catch.
                 SencondIDReaderEntity readerModel = (SencondIDReaderEntity)Marshal.PtrToStructure(pData, typeof(SencondIDReaderEntity));
 
-                if (readerError == Enum_ReaderError.R_ERROR_OK)
+                if (readerError == Enum_ReaderError.R_ERROR_NO_ERROR)
                 {
                     SecondIDReaderEventArgs sencondIDReaderEventArgs = new SecondIDReaderEventArgs();
                     sencondIDReaderEventArgs.Address = readerModel.Address.Trim();
@@ -149,11 +149,11 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                     // Sex maps to 1 when the field equals either of two codes and to 0 otherwise,
                     // including an empty field; unlike the other fields it is compared without
                     // trimming, so padded values map to 0.
-                    sencondIDReaderEventArgs.Sex = (readerModel.Sex.Equals(TDecrypt.Decode("N3U=")) || readerModel.Sex.Equals(TDecrypt.Decode("MQA="))) ? 1 : 0;
+                    sencondIDReaderEventArgs.Sex = (readerModel.Sex.Equals(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("N3U=")) || readerModel.Sex.Equals(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("MQA="))) ? 1 : 0;
                     sencondIDReaderEventArgs.Signer = readerModel.Signer.Trim();
                     sencondIDReaderEventArgs.ValidityEnd = readerModel.ValidityEnd;
                     sencondIDReaderEventArgs.ValidityStart = readerModel.ValidityStart;
-                    sencondIDReaderEventArgs.CountryName = TDecrypt.Decode("QwBIAE4A");
+                    sencondIDReaderEventArgs.CountryName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("QwBIAE4A");
                     sencondIDReaderEventArgs.Picture = GetByteDataByPicturePath(pictureFileName);
                     // Handlers run on whatever thread the native library uses for the callback,
                     // and any exception they throw is caught and logged below rather than reaching
@@ -165,13 +165,13 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                 }
                 else
                 {
-                    LogWriter.WriteError(new Exception(string.Format(TDecrypt.Decode("1I/eVjxQOgB7ADAAfQA="), readerError)),
-                        TDecrypt.Decode("+4vWU4xO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + TDecrypt.Decode("KQA="));
+                    LogWriter.WriteError(new Exception(string.Format(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("1I/eVjxQOgB7ADAAfQA="), readerError)),
+                        ReaderSupport.ReaderHelper.DecodeUnicodeBase64("+4vWU4xO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
                 }
             }
             catch (Exception ex)
             {
-                LogWriter.WriteError(ex, TDecrypt.Decode("+4vWU4xO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + TDecrypt.Decode("KQA="));
+                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("+4vWU4xO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
             }
         }
 
@@ -212,7 +212,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                     catch (Exception ex)
                     {
                         LogWriter.WriteError(ex,
-                            TDecrypt.Decode("IFJkloxO407Bi2dxR3L6URmVKAA=") + ShieldReaderErrorMsg + TDecrypt.Decode("KQA="));
+                            ReaderSupport.ReaderHelper.DecodeUnicodeBase64("IFJkloxO407Bi2dxR3L6URmVKAA=") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
                     }
                 }
             }
@@ -227,7 +227,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
         {
             get
             {
-                Enum_ReaderStatus nStatus = Win32.GetReaderStatus();
+                Enum_ReaderStatus nStatus = Win32.SGIDCReader_get_device_status();
                 // Any status without a case maps to Unknown.
                 switch (nStatus)
                 {
@@ -256,7 +256,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
             {
                 // The buffer holds 32 characters; the native call must not write a longer ID.
                 StringBuilder ReaderID = new StringBuilder(32);
-                int nRet = Win32.GetReaderID(ReaderID);
+                int nRet = Win32.SGIDCReader_get_device_id(ReaderID);
 
                 // Any nonzero return gives an empty ID rather than partial buffer contents.
                 if (nRet == 0)
@@ -278,7 +278,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                 // This reads the same reader code setting as SetDLLImportPath and
                 // GetRidPictureDirect; a missing setting gives 0 through Convert.ToInt16, and a
                 // non-numeric one throws.
-                string ShieldReaderCode = ConfigurationManager.AppSettings[TDecrypt.Decode("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=")];
+                string ShieldReaderCode = ConfigurationManager.AppSettings[ReaderSupport.ReaderHelper.DecodeUnicodeBase64("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=")];
 
                 // The result field keeps its previous value for codes without a case, such as 10,
                 // so an unknown code reports the last name computed, or an empty string the first
@@ -286,43 +286,43 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                 switch (Convert.ToInt16(ShieldReaderCode))
                 {
                     case 0:
-                        result = TDecrypt.Decode("cVwcTl55HWA=");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("cVwcTl55HWA=");
                         break;
                     case 1:
-                        result = TDecrypt.Decode("Ck53bf13H2E=");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("Ck53bf13H2E=");
                         break;
                     case 2:
-                        result = TDecrypt.Decode("8W0zV05Txok=");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("8W0zV05Txok=");
                         break;
                     case 3:
-                        result = TDecrypt.Decode("F1OsTi1O/nY=");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("F1OsTi1O/nY=");
                         break;
                     case 4:
-                        result = TDecrypt.Decode("/VZ+gQ==");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("/VZ+gQ==");
                         break;
                     case 5:
-                        result = TDecrypt.Decode("Ck53bW5mKVk=");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("Ck53bW5mKVk=");
                         break;
                     case 6:
-                        result = TDecrypt.Decode("8W0zVw6fxos=");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("8W0zVw6fxos=");
                         break;
                     case 7:
-                        result = TDecrypt.Decode("sGUtTrBl");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("sGUtTrBl");
                         break;
                     case 8:
-                        result = TDecrypt.Decode("9pSJWw==");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("9pSJWw==");
                         break;
                     case 9:
-                        result = TDecrypt.Decode("TlPtZQ==");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("TlPtZQ==");
                         break;
                     case 11:
-                        result = TDecrypt.Decode("F1OsTgxmOI0=");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("F1OsTgxmOI0=");
                         break;
                     case 12:
-                        result = TDecrypt.Decode("vnwmTw==");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("vnwmTw==");
                         break;
                     case 13:
-                        result = TDecrypt.Decode("61/BixqQ");
+                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("61/BixqQ");
                         break;
                 }
 
@@ -337,65 +337,65 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
         {
             //进程的根目录查找路径用于进程自己的dll查找，将dll的路径添加到系统环境变量path里
             //添加环境变量 这句话很重要啊
-            string path = Environment.GetEnvironmentVariable(TDecrypt.Decode("cABhAHQAaAA="));
+            string path = Environment.GetEnvironmentVariable(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("cABhAHQAaAA="));
             // The driver folder name is appended to the application base directory and must match
             // a subfolder shipped for the configured reader code; an unlisted code leaves
             // driverDir at the bare card reader folder.
-            string driverDir = System.AppDomain.CurrentDomain.BaseDirectory + TDecrypt.Decode("ZAByAGkAdgBlAHIAXABjAGEAcgBkAHIAZQBhAGQAZQByAFwA");
-            string ShieldReaderCode = ConfigurationManager.AppSettings[TDecrypt.Decode("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=")];
+            string driverDir = System.AppDomain.CurrentDomain.BaseDirectory + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("ZAByAGkAdgBlAHIAXABjAGEAcgBkAHIAZQBhAGQAZQByAFwA");
+            string ShieldReaderCode = ConfigurationManager.AppSettings[ReaderSupport.ReaderHelper.DecodeUnicodeBase64("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=")];
 
             switch (Convert.ToInt16(ShieldReaderCode))
             {
                 case 0:
-                    driverDir = driverDir + TDecrypt.Decode("cwBoAGUAbgBzAGkA");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("cwBoAGUAbgBzAGkA");
                     break;
                 case 1:
-                    driverDir = driverDir + TDecrypt.Decode("eABpAGcAYQBuAA==");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eABpAGcAYQBuAA==");
                     break;
                 case 2:
-                    driverDir = driverDir + TDecrypt.Decode("aAB1AGEAcwBoAGkA");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("aAB1AGEAcwBoAGkA");
                     break;
                 case 3:
-                    driverDir = driverDir + TDecrypt.Decode("egBoAG8AbgBnAGQAdQBuAA==");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("egBoAG8AbgBnAGQAdQBuAA==");
                     break;
                 case 4:
-                    driverDir = driverDir + TDecrypt.Decode("ZwB1AG8AdABlAG4AZwA=");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("ZwB1AG8AdABlAG4AZwA=");
                     break;
                 case 6:
-                    driverDir = driverDir + TDecrypt.Decode("ZABpAG4AZwBzAGgAaQA=");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("ZABpAG4AZwBzAGgAaQA=");
                     break;
                 case 5:
-                    driverDir = driverDir + TDecrypt.Decode("cAB1AHQAaQBhAG4A");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("cAB1AHQAaQBhAG4A");
                     break;
                 case 7:
-                    driverDir = driverDir + TDecrypt.Decode("eABpAG4AegBoAG8AbgBnAHgAaQBuAA==");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eABpAG4AegBoAG8AbgBnAHgAaQBuAA==");
                     break;
                 case 8:
-                    driverDir = driverDir + TDecrypt.Decode("eQBpAG4AYQBuAA==");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eQBpAG4AYQBuAA==");
                     break;
                 case 9:
-                    driverDir = driverDir + TDecrypt.Decode("aAB1AGEAeAB1AA==");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("aAB1AGEAeAB1AA==");
                     break;
                 case 11:
-                    driverDir = driverDir + TDecrypt.Decode("YwBoAGEAbgBnAG0AYQBvAA==");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("YwBoAGEAbgBnAG0AYQBvAA==");
                     break;
                 case 12:
-                    driverDir = driverDir + TDecrypt.Decode("agBpAG4AZwBsAHUAbgA=");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("agBpAG4AZwBsAHUAbgA=");
                     break;
                 case 13:
-                    driverDir = driverDir + TDecrypt.Decode("cwBoAGUAbgBzAGkA");
+                    driverDir = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("cwBoAGUAbgBzAGkA");
                     break;
             }
 
             // Prepending the driver folder to this process's path lets the native reader library
             // and its dependencies resolve from the vendor folder first; it changes only this
             // process's environment, so it must run before the first native call.
-            string driverPath = driverDir + TDecrypt.Decode("OwA=") + path;
+            string driverPath = driverDir + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("OwA=") + path;
             //workdir写入环境变量参数中。
-            System.Environment.SetEnvironmentVariable(TDecrypt.Decode("cABhAHQAaAA="), driverPath);
+            System.Environment.SetEnvironmentVariable(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("cABhAHQAaAA="), driverPath);
             // The driver folder is also exposed under its own variable, set after the path so both
             // point at the same folder.
-            System.Environment.SetEnvironmentVariable(TDecrypt.Decode("YwBvAG4AcwBvAGwAZQBfAHIAZQBhAGQAZQByAGQAcgBpAHYAZQByAF8AcABhAHQAaAA="), driverDir);
+            System.Environment.SetEnvironmentVariable(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("YwBvAG4AcwBvAGwAZQBfAHIAZQBhAGQAZQByAGQAcgBpAHYAZQByAF8AcABhAHQAaAA="), driverDir);
         }
 
         /// <summary>
@@ -406,58 +406,58 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
             string currPath = AppDomain.CurrentDomain.BaseDirectory;
             string PicFileName = "";
             string pictureName = "";
-            string ShieldReaderCode = ConfigurationManager.AppSettings[TDecrypt.Decode("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=")];
+            string ShieldReaderCode = ConfigurationManager.AppSettings[ReaderSupport.ReaderHelper.DecodeUnicodeBase64("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=")];
 
             // Codes 10 and 13 have no case, so the name stays empty and the caller's File.Exists
             // check finds no file.
             switch (Convert.ToInt16(ShieldReaderCode))
             {
                 case 0:
-                    pictureName = TDecrypt.Decode("egBwAC4AYgBtAHAA");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("egBwAC4AYgBtAHAA");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//神盾
                 case 1:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//兴南
                 case 2:
-                    pictureName = TDecrypt.Decode("egBwAC4AYgBtAHAA");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("egBwAC4AYgBtAHAA");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//华视
                 case 3:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//众诚
                 case 4:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//国腾
                 case 6:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//帝石
                 case 5:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//普天
                 case 7:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//兴南中杏版本
                 case 8:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//益安
                 case 9:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//华旭
                 case 11:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//长城卫士
                 case 12:
-                    pictureName = TDecrypt.Decode("eAB4AHgALgBiAG0AcAA=");
+                    pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("eAB4AHgALgBiAG0AcAA=");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//金令
             }

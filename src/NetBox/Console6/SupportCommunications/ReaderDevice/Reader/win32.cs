@@ -21,7 +21,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
         internal static extern Enum_ReaderStatus SGIDCReader_get_device_status();
 
         [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
-        internal static extern int SGIDCReader_set_callback(SGIDCReader_msg_callback p0);
+        internal static extern int SGIDCReader_set_callback(CallbackProc p0);
 
         [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
         internal static extern int SGIDCReader_init([In] Enum_ReaderPortType portType);
@@ -34,6 +34,12 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
 
         [DllImport("CardIdTest.dll")]
         internal static extern void UnInit();
+
+        /// <summary>
+        /// Called by SGIDCapi.dll for each card read: the error code, the holder's record laid out as
+        /// SencondIDReaderEntity, and the photo file's path.
+        /// </summary>
+        internal delegate void CallbackProc(Enum_ReaderError readerError, IntPtr pData, string pictureFileName);
 
         private Win32()
         {
