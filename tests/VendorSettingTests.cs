@@ -13,8 +13,8 @@ using static ReaderSupport.ReaderHelper;
 public class VendorSettingTests
 {
     static readonly string VendorKey = DecodeUnicodeBase64("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=");
-    static readonly string PathVariable = DecodeUnicodeBase64("cABhAHQAaAA=");
-    static readonly string DriverVariable = DecodeUnicodeBase64("YwBvAG4AcwBvAGwAZQBfAHIAZQBhAGQAZQByAGQAcgBpAHYAZQByAF8AcABhAHQAaAA=");
+    internal static readonly string PathVariable = DecodeUnicodeBase64("cABhAHQAaAA=");
+    internal static readonly string DriverVariable = DecodeUnicodeBase64("YwBvAG4AcwBvAGwAZQBfAHIAZQBhAGQAZQByAGQAcgBpAHYAZQByAF8AcABhAHQAaAA=");
 
     static void RunJobs()
     {
