@@ -17,7 +17,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
     /// </summary>
     public sealed class SGIDCapiBridgeToZhongDun
     {
-        private int mInitState;
+        private int mInitState = (int)Enum_ReaderStatus.R_STATUS_NOT_INIT;
         private bool mReadIDInfo = false;
         private TMessageCallBack mMessageCall;
         /// <summary>
