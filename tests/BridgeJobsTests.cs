@@ -53,15 +53,18 @@ public class BridgeJobsTests : IDisposable
         return Encoding.Unicode.GetBytes(text.PadRight(bytes / 2));
     }
 
-    /// <summary>Puts a card's text file and raw photo on the reader.</summary>
-    void PutCard()
+    /// <summary>Puts a card's text file and, unless withPhoto is false, its raw photo on the reader.</summary>
+    void PutCard(bool withPhoto = true)
     {
         byte[] text = new[]
         {
             Field("Zhang San", 30), Field("1", 2), Field("01", 4), Field("19800101", 16), Field("1 Main Street", 70),
             Field("110101198001010011", 36), Field("Police", 30), Field("20200101", 16), Field("20400101", 16),
         }.SelectMany(bytes => bytes).ToArray();
-        File.WriteAllBytes(Path.Combine(device, RawPhoto), new byte[] { 66, 77, 1, 2, 3 });
+        if (withPhoto)
+        {
+            File.WriteAllBytes(Path.Combine(device, RawPhoto), new byte[] { 66, 77, 1, 2, 3 });
+        }
         File.WriteAllBytes(Path.Combine(device, TextFile), text);
     }
 
@@ -85,21 +88,25 @@ public class BridgeJobsTests : IDisposable
         Assert.Equal(Bitmap, picture);
         Assert.Equal(new byte[] { 66, 77, 1, 2, 3 }, File.ReadAllBytes(picture));
         Assert.False(File.Exists(Path.Combine(RunDir, RawPhoto)));
+
+        // The next card has no photo: the earlier holder's bitmap must not be handed on as its.
+        delivered.Reset();
+        PutCard(false);
+        Assert.True(delivered.Wait(5000));
+        Assert.Equal("", picture);
     }
 
     [Fact]
     public void DeviceStateIsOkOnlyAfterInitWithTheReaderAttached()
     {
         Assert.Equal(Enum_ReaderStatus.R_STATUS_NOT_INIT, bridge.GetDeviceState());
-        Environment.SetEnvironmentVariable("TERMB_STUB_DIR", Path.Combine(device, "unplugged"));
-
-        Assert.NotEqual(0, bridge.InitDevice(Enum_ReaderPortType.PORT_TYPE_USB));
-        Assert.Equal(Enum_ReaderStatus.R_STATUS_NOT_INIT, bridge.GetDeviceState());
-        bridge.UnInitDevice();
-
-        Environment.SetEnvironmentVariable("TERMB_STUB_DIR", device);
         bridge.InitDevice(Enum_ReaderPortType.PORT_TYPE_USB);
         Assert.Equal(Enum_ReaderStatus.R_STATUS_OK, bridge.GetDeviceState());
+        bridge.UnInitDevice();
+
+        Environment.SetEnvironmentVariable("TERMB_STUB_DIR", Path.Combine(device, "unplugged"));
+        Assert.NotEqual(0, bridge.InitDevice(Enum_ReaderPortType.PORT_TYPE_USB));
+        Assert.Equal(Enum_ReaderStatus.R_STATUS_NOT_INIT, bridge.GetDeviceState());
     }
 
     [Fact]

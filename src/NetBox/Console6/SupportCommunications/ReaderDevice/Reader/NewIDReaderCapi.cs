@@ -27,11 +27,15 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
         internal int InitDevice(Enum_ReaderPortType portType)
         {
             // InitComm is given the fixed port 1001; only a return of 1 is treated as success
-            // here.
+            // here, any other return leaves the reader not initialised.
             int mExitCode = win32Bridge.InitComm(1001);
             if (mExitCode == 1)
             {
                 mInitState = (int)Enum_ReaderError.R_ERROR_NO_ERROR;
+            }
+            else
+            {
+                mInitState = (int)Enum_ReaderStatus.R_STATUS_NOT_INIT;
             }
             mReadIDInfo = true;
             Thread thread = new Thread(ReadIDCard);
@@ -86,13 +90,16 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
             }
         }
         /// <summary>
-        /// Decodes the raw photo file in the run directory into a bitmap, then deletes the raw file
-        /// so the next card cannot reuse it. Returns "" when no bitmap exists.
+        /// Deletes the previous card's bitmap, decodes the raw photo file in the run directory into
+        /// a bitmap, then deletes the raw file so the next card cannot reuse it. Returns "" when no
+        /// bitmap exists.
         /// </summary>
         private string GetIDHeadName()
         {
             string mCurrDir = NetBox.Console6.SupportComponents.Common.Helper.RunPathHelper.RunDir;
             string mBmpPath = Path.Combine(mCurrDir, ReaderSupport.ReaderHelper.DecodeUnicodeBase64(@"eABwAC4AdwBsAHQA"));
+            string mPicFileName = Path.Combine(mCurrDir, ReaderSupport.ReaderHelper.DecodeUnicodeBase64(@"eABwAC4AYgBtAHAA"));
+            File.Delete(mPicFileName);
             if(File.Exists(mBmpPath))
             {
                 win32BMPUnCoder.GetBmp(mBmpPath, 0);
@@ -105,7 +112,6 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                 {
                 }
             }
-            string mPicFileName = Path.Combine(mCurrDir, ReaderSupport.ReaderHelper.DecodeUnicodeBase64(@"eABwAC4AYgBtAHAA"));
             if (!File.Exists(mPicFileName))
             {
                 mPicFileName = "";
