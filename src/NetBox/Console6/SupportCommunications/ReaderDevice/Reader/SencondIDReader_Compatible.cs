@@ -408,11 +408,12 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
             string pictureName = "";
             string ShieldReaderCode = ConfigurationManager.AppSettings[ReaderSupport.ReaderHelper.DecodeUnicodeBase64("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=")];
 
-            // Codes 10 and 13 have no case, so the name stays empty and the caller's File.Exists
-            // check finds no file.
+            // Code 10 has no case, so the name stays empty and the caller's File.Exists check
+            // finds no file. Code 13 uses code 0's driver folder, so its picture file too.
             switch (Convert.ToInt16(ShieldReaderCode))
             {
                 case 0:
+                case 13:
                     pictureName = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("egBwAC4AYgBtAHAA");
                     PicFileName = Path.Combine(currPath, pictureName);
                     break;//神盾
