@@ -23,7 +23,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
         /// 数据接收回调
         /// </summary>
         private Win32.CallbackProc callbackProc;
-        private string result = "";
+        private string shieldReaderModel = "";
 
         /// <summary>
         /// 构造函数
@@ -99,12 +99,12 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                 else
                 {
                     LogWriter.WriteError(new Exception(string.Format(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("HVLLWRZTjE7jTsGL+4thU2hWDP/Uj95WPFA6AHsAMAB9AA=="), nReturn)),
-                        ReaderSupport.ReaderHelper.DecodeUnicodeBase64("HVLLWRZTjE7jTsGL+lEZlSgA") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
+                        ReaderSupport.ReaderHelper.DecodeUnicodeBase64("HVLLWRZTjE7jTsGL+lEZlSgA") + ShieldReaderModel + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
                 }
             }
             catch (Exception ex)
             {
-                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("HVLLWRZTjE7jTsGL+lEZlSgA") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
+                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("HVLLWRZTjE7jTsGL+lEZlSgA") + ShieldReaderModel + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
             }
         }
 
@@ -121,7 +121,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
             }
             catch (Exception ex)
             {
-                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("c1HtlYxO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
+                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("c1HtlYxO407Bi/pRGZUoAA==") + ShieldReaderModel + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
             }
         }
 
@@ -166,12 +166,12 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                 else
                 {
                     LogWriter.WriteError(new Exception(string.Format(ReaderSupport.ReaderHelper.DecodeUnicodeBase64("1I/eVjxQOgB7ADAAfQA="), readerError)),
-                        ReaderSupport.ReaderHelper.DecodeUnicodeBase64("+4vWU4xO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
+                        ReaderSupport.ReaderHelper.DecodeUnicodeBase64("+4vWU4xO407Bi/pRGZUoAA==") + ShieldReaderModel + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
                 }
             }
             catch (Exception ex)
             {
-                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("+4vWU4xO407Bi/pRGZUoAA==") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
+                LogWriter.WriteError(ex, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("+4vWU4xO407Bi/pRGZUoAA==") + ShieldReaderModel + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
             }
         }
 
@@ -212,7 +212,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                     catch (Exception ex)
                     {
                         LogWriter.WriteError(ex,
-                            ReaderSupport.ReaderHelper.DecodeUnicodeBase64("IFJkloxO407Bi2dxR3L6URmVKAA=") + ShieldReaderErrorMsg + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
+                            ReaderSupport.ReaderHelper.DecodeUnicodeBase64("IFJkloxO407Bi2dxR3L6URmVKAA=") + ShieldReaderModel + ReaderSupport.ReaderHelper.DecodeUnicodeBase64("KQA="));
                     }
                 }
             }
@@ -271,7 +271,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
         /// <summary>
         /// 阅读器型号..
         /// </summary>
-        private string ShieldReaderErrorMsg
+        private string ShieldReaderModel
         {
             get
             {
@@ -280,53 +280,53 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                 // non-numeric one throws.
                 string ShieldReaderCode = ConfigurationManager.AppSettings[ReaderSupport.ReaderHelper.DecodeUnicodeBase64("UwBlAGMAbwBuAGQASQBEAFIAZQBhAGQAZQByAEYAYQBjAHQAbwByAHkAQwBvAGQAZQA=")];
 
-                // The result field keeps its previous value for codes without a case, such as 10,
+                // The backing field keeps its previous value for codes without a case, such as 10,
                 // so an unknown code reports the last name computed, or an empty string the first
                 // time.
                 switch (Convert.ToInt16(ShieldReaderCode))
                 {
                     case 0:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("cVwcTl55HWA=");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("cVwcTl55HWA=");
                         break;
                     case 1:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("Ck53bf13H2E=");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("Ck53bf13H2E=");
                         break;
                     case 2:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("8W0zV05Txok=");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("8W0zV05Txok=");
                         break;
                     case 3:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("F1OsTi1O/nY=");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("F1OsTi1O/nY=");
                         break;
                     case 4:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("/VZ+gQ==");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("/VZ+gQ==");
                         break;
                     case 5:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("Ck53bW5mKVk=");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("Ck53bW5mKVk=");
                         break;
                     case 6:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("8W0zVw6fxos=");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("8W0zVw6fxos=");
                         break;
                     case 7:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("sGUtTrBl");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("sGUtTrBl");
                         break;
                     case 8:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("9pSJWw==");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("9pSJWw==");
                         break;
                     case 9:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("TlPtZQ==");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("TlPtZQ==");
                         break;
                     case 11:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("F1OsTgxmOI0=");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("F1OsTgxmOI0=");
                         break;
                     case 12:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("vnwmTw==");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("vnwmTw==");
                         break;
                     case 13:
-                        result = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("61/BixqQ");
+                        shieldReaderModel = ReaderSupport.ReaderHelper.DecodeUnicodeBase64("61/BixqQ");
                         break;
                 }
 
-                return result;
+                return shieldReaderModel;
             }
         }
 
