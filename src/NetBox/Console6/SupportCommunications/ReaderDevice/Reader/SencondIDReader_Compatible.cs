@@ -79,13 +79,13 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
                     LogWriter.WriteDebug(ex.Message, ReaderSupport.ReaderHelper.DecodeUnicodeBase64("IFJklg6fxov7i2FTaFaHZfZO"));
                 }
 
-                // The search path must be set before InitComm, because that is the first call that
+                // The search path must be set before the init, because that is the first call that
                 // loads the native library; after it loads, changing the path has no effect on
                 // which vendor library is used.
                 SetDLLImportPath();
                 int nReturn = Win32.SGIDCReader_init(Enum_ReaderPortType.PORT_TYPE_USB);
 
-                // Zero from InitComm means success; any other value is logged with the code and no
+                // Zero from the init means success; any other value is logged with the code and no
                 // callback is registered, so no read events are raised.
                 if (nReturn == 0)
                 {
@@ -255,13 +255,13 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
             get
             {
                 // The buffer holds 32 characters; the native call must not write a longer ID.
-                StringBuilder ReaderID = new StringBuilder(32);
-                int nRet = Win32.SGIDCReader_get_device_id(ReaderID);
+                StringBuilder deviceId = new StringBuilder(32);
+                int nRet = Win32.SGIDCReader_get_device_id(deviceId);
 
                 // Any nonzero return gives an empty ID rather than partial buffer contents.
                 if (nRet == 0)
                 {
-                    return ReaderID.ToString();
+                    return deviceId.ToString();
                 }
 
                 return string.Empty;
