@@ -12,18 +12,18 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
     public sealed class Win32
     {
 
-        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        [DllImport("SGIDCapi.dll")]
         internal static extern int SGIDCReader_cleanup();
 
-        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        [DllImport("SGIDCapi.dll")]
         internal static extern int SGIDCReader_get_device_id([In, Out] StringBuilder deviceid);
-        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        [DllImport("SGIDCapi.dll")]
         internal static extern Enum_ReaderStatus SGIDCReader_get_device_status();
 
-        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
-        internal static extern int SGIDCReader_set_callback(CallbackProc p0);
+        [DllImport("SGIDCapi.dll")]
+        internal static extern int SGIDCReader_set_callback(CallbackProc callback);
 
-        [DllImport("SGIDCapi.dll", CharSet = CharSet.None, ExactSpelling = false)]
+        [DllImport("SGIDCapi.dll")]
         internal static extern int SGIDCReader_init([In] Enum_ReaderPortType portType);
 
         [DllImport("CardIdTest.dll")]
