@@ -51,8 +51,7 @@ namespace NetBox.Console6.SupportCommunications.ReaderDevice.Reader
         }
         internal string GetDeviceID()
         {
-            string mSAMID = win32Bridge.GetSAMID();
-            return mSAMID;
+            return win32Bridge.GetSAMID();
         }
         internal void SetCallback(TMessageCallBack mReaderMessage)
         {
